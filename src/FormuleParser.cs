@@ -14,7 +14,7 @@ namespace BRALAVO.Formules
 {
     /// <summary>
     /// Parseur descendant récursif de formules BRALAVO : produit le programme
-    /// (suite d'instructions) exécuté par <see cref="MoteurFormules"/>.
+    /// (suite d'instructions) exécuté par <see cref="FormuleEvaluateur"/>.
     ///
     /// Instructions :
     ///   affectation <c>var = expr</c>, mise en forme <c>chemin.membre = expr</c>,
