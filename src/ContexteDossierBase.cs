@@ -263,10 +263,10 @@ public abstract class ContexteDossierBase : IContexteFormule, IFournisseurDevise
         if (_dossierCharge)
             return _dossier;
 
-        _dossierCharge = true;
         try
         {
             _dossier = ChargerDossier();
+            _dossierCharge = true;
         }
         catch (Exception ex)
         {

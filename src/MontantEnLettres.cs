@@ -4,7 +4,7 @@
  * VerifierSupportee, split the amount with Decomposer into sign, integer part and rounded
  * hundredths, spell each part through Entier, and capitalise only the first letter at the end.
  * Entier dispatches to a French or English engine. Each engine splits the integer into milliards
- * or billions, millions, thousands and a remainder, and spells every 0..999 group on its own.
+ * or billions, millions, thousands and a remainder, and spells every group on its own.
  */
 using System;
 using System.Text;
@@ -169,6 +169,8 @@ namespace BRALAVO.Formules
                 entier += 1;
                 centiemes -= 100;
             }
+            // A value that rounds to zero loses its sign: -0.001 gives 'Zéro'.
+            negatif = negatif && (entier > 0 || centiemes > 0);
         }
 
         private static string Pluriel(string nom, long quantite)
@@ -240,8 +242,12 @@ namespace BRALAVO.Formules
             {
                 if (sb.Length > 0)
                     sb.Append(' ');
-                // 'mille' never takes an 's': 3000 gives 'trois mille'.
-                sb.Append(mille == 1 ? "mille" : CentainesFr(mille, belge) + " mille");
+                // 'mille' never takes an 's', and 'cents' / 'vingts' lose theirs before it: 3000 gives
+                // 'trois mille', 200000 gives 'deux cent mille'.
+                string centaines = CentainesFr(mille, belge);
+                if (centaines.EndsWith("ts", StringComparison.Ordinal))
+                    centaines = centaines.Substring(0, centaines.Length - 1);
+                sb.Append(mille == 1 ? "mille" : centaines + " mille");
             }
             n %= 1000L;
             if (n > 0)
@@ -260,7 +266,7 @@ namespace BRALAVO.Formules
             if (sb.Length > 0)
                 sb.Append(' ');
             // The plural name applies from 2 upward, e.g. 2000000 gives 'deux millions'.
-            sb.Append(quantite == 1 ? "un " + singulier : CentainesFr(quantite, belge) + " " + pluriel);
+            sb.Append(quantite == 1 ? "un " + singulier : EntierFrancais(quantite, belge) + " " + pluriel);
         }
 
         /// <summary>0..999 : '&lt;centaine&gt;' + ' ' + '&lt;dizaine&gt;'.</summary>
@@ -358,7 +364,7 @@ namespace BRALAVO.Formules
                 return;
             if (sb.Length > 0)
                 sb.Append(' ');
-            sb.Append(CentainesEn(quantite)).Append(' ').Append(nom);
+            sb.Append(EntierAnglais(quantite)).Append(' ').Append(nom);
         }
 
         private static string CentainesEn(long n)

@@ -108,6 +108,8 @@ public class FormulesTests
         Assert.Equal("Mille deux cent trente-quatre euros et cinquante-six centimes",
             MontantEnLettres.Montant(1234.56m, "Euro", "Centime", LangueLettres.Francais));
         Assert.Equal("Septante-sept", MontantEnLettres.Valeur(77, LangueLettres.BelgeFrancais));
+        Assert.Equal("Deux cent mille", MontantEnLettres.Valeur(200000, LangueLettres.Francais));
+        Assert.Equal("Quatre-vingt mille", MontantEnLettres.Valeur(80000, LangueLettres.Francais));
         Assert.Equal("One dollar, fifty cents", MontantEnLettres.Montant(1.5m, "Dollar", "Cent", LangueLettres.Anglais));
 
         FonctionsStandard.FournisseurDevises = () => new ContexteDossierTest();
