@@ -4,7 +4,7 @@ using System.Collections.Generic;
 namespace BRALAVO.Formules
 {
     /// <summary>
-    /// Evaluateur d'arbre d'instructions (phase 1). Les identifiants sont resolus via
+    /// Evaluateur d'arbre d'instructions. Les identifiants sont resolus via
     /// le contexte ; la fonction Resultat alimente le resultat de calcul.
     /// </summary>
     public sealed class FormuleEvaluateur
@@ -197,7 +197,7 @@ namespace BRALAVO.Formules
 
             if (EstMembreMiseEnForme(membre))
             {
-                // Style / CouleurCrayon / CouleurFond : sans effet en phase 1.
+                // Style / CouleurCrayon / CouleurFond : sans effet.
                 return ValeurFormule.Nulle;
             }
             if (string.Equals(membre, "InfoLibValeur", StringComparison.OrdinalIgnoreCase))
@@ -413,7 +413,7 @@ namespace BRALAVO.Formules
         }
     }
 
-    /// <summary>Les fonctions statistiques sont hors périmètre de la phase 1.</summary>
+    /// <summary>Les fonctions statistiques ne sont pas évaluées.</summary>
     public class FormuleStatistiqueException : FormuleException
     {
         public string Fonction { get; }
