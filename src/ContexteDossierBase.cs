@@ -284,10 +284,10 @@ public abstract class ContexteDossierBase : IContexteFormule, IFournisseurDevise
         var dictionnaire = new Dictionary<int, DataRow>();
         try
         {
-            DataTable devisesCharges = ChargerDevises();
-            if (devisesCharges != null && devisesCharges.Columns.Contains("cbIndice"))
+            DataTable devisesChargees = ChargerDevises();
+            if (devisesChargees != null && devisesChargees.Columns.Contains("cbIndice"))
             {
-                foreach (DataRow row in devisesCharges.Rows)
+                foreach (DataRow row in devisesChargees.Rows)
                 {
                     int numero = (int)Nombre(row, "cbIndice");
                     if (numero > 0 && !dictionnaire.ContainsKey(numero))
@@ -307,21 +307,21 @@ public abstract class ContexteDossierBase : IContexteFormule, IFournisseurDevise
     private bool TryColonne(string colonne, out ValeurFormule valeur)
     {
         valeur = ValeurFormule.Nulle;
-        var dt = Dossier();
-        if (dt == null || !dt.Table.Columns.Contains(colonne))
+        var dossier = Dossier();
+        if (dossier == null || !dossier.Table.Columns.Contains(colonne))
             return false;
 
-        valeur = ValeurFormule.DeObjet(dt[colonne]);
+        valeur = ValeurFormule.DeObjet(dossier[colonne]);
         return true;
     }
 
     private int LireEntier(string colonne)
     {
-        var dt = Dossier();
-        if (dt == null || !dt.Table.Columns.Contains(colonne))
+        var dossier = Dossier();
+        if (dossier == null || !dossier.Table.Columns.Contains(colonne))
             return 0;
 
-        return (int)Nombre(dt, colonne);
+        return (int)Nombre(dossier, colonne);
     }
 
     private static string Texte(DataRow row, string colonne)

@@ -370,9 +370,9 @@ namespace BRALAVO.Formules
             {
                 return gauche.EnBooleen().CompareTo(droite.EnBooleen());
             }
-            bool gauchTexte = gauche.Type == TypeValeurFormule.Texte;
-            bool droitTexte = droite.Type == TypeValeurFormule.Texte;
-            if (gauchTexte && droitTexte)
+            bool gaucheTexte = gauche.Type == TypeValeurFormule.Texte;
+            bool droiteTexte = droite.Type == TypeValeurFormule.Texte;
+            if (gaucheTexte && droiteTexte)
             {
                 // Texte/texte numerique compare numeriquement (CB_NumeroCompte = 90),
                 // sinon comparaison de chaines insensible a la casse.
@@ -382,11 +382,11 @@ namespace BRALAVO.Formules
                 }
                 return string.Compare(gauche.EnTexte(), droite.EnTexte(), StringComparison.OrdinalIgnoreCase);
             }
-            if (gauchTexte && !ValeurFormule.TryParseNombre(gauche.EnTexte(), out _) && !string.IsNullOrEmpty(gauche.EnTexte()))
+            if (gaucheTexte && !ValeurFormule.TryParseNombre(gauche.EnTexte(), out _) && !string.IsNullOrEmpty(gauche.EnTexte()))
             {
                 return string.Compare(gauche.EnTexte(), droite.EnTexte(), StringComparison.OrdinalIgnoreCase);
             }
-            if (droitTexte && !ValeurFormule.TryParseNombre(droite.EnTexte(), out _) && !string.IsNullOrEmpty(droite.EnTexte()))
+            if (droiteTexte && !ValeurFormule.TryParseNombre(droite.EnTexte(), out _) && !string.IsNullOrEmpty(droite.EnTexte()))
             {
                 return string.Compare(gauche.EnTexte(), droite.EnTexte(), StringComparison.OrdinalIgnoreCase);
             }

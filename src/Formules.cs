@@ -230,10 +230,10 @@ namespace BRALAVO.Formules
             var aExtraire = Array.FindAll(t.ToCharArray(),char.IsDigit);
             var chiffres = new string(aExtraire);
             if (chiffres.Length==6||chiffres.Length==8) {
-                var r1 = int.Parse(chiffres.Substring(0,2),CultureInfo.InvariantCulture);
-                var r2 = int.Parse(chiffres.Substring(2,2),CultureInfo.InvariantCulture);
-                var r3 = int.Parse(chiffres.Substring(4),CultureInfo.InvariantCulture);
-                return ValeurFormule.ConstruireDate(r1,r2,r3);
+                var jour = int.Parse(chiffres.Substring(0,2),CultureInfo.InvariantCulture);
+                var mois = int.Parse(chiffres.Substring(2,2),CultureInfo.InvariantCulture);
+                var annee = int.Parse(chiffres.Substring(4),CultureInfo.InvariantCulture);
+                return ValeurFormule.ConstruireDate(jour,mois,annee);
             }
             // autres formats usuels (ex. 31/01/2024), dates fr-FR
             if (DateTime.TryParse(t,CultureInfo.GetCultureInfo("fr-FR"),DateTimeStyles.None,out var dt))

@@ -300,9 +300,9 @@ public sealed class ValeurFormule
         int dernierVirgule = s.LastIndexOf(',');
         if (dernierPoint >= 0 && dernierVirgule >= 0)
         {
-            char decimalCar = dernierPoint > dernierVirgule ? '.' : ',';
-            char platCar = decimalCar == '.' ? ',' : '.';
-            s = s.Replace(platCar.ToString(), string.Empty).Replace(decimalCar, '.');
+            char separateurDecimal = dernierPoint > dernierVirgule ? '.' : ',';
+            char separateurMilliers = separateurDecimal == '.' ? ',' : '.';
+            s = s.Replace(separateurMilliers.ToString(), string.Empty).Replace(separateurDecimal, '.');
         }
         else
         {
