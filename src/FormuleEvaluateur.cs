@@ -159,9 +159,9 @@ namespace BRALAVO.Formules
             }
             if (FonctionsStandard.Contient(nom))
             {
-                return FonctionsStandard.Appeler(nom, System.Array.Empty<ValeurFormule>());
+                return FonctionsStandard.Appeler(nom, Array.Empty<ValeurFormule>());
             }
-            if (_contexte != null && _contexte.TryResoudre(string.Empty, nom, System.Array.Empty<ValeurFormule>(), out ValeurFormule valeurContexte))
+            if (_contexte != null && _contexte.TryResoudre(string.Empty, nom, Array.Empty<ValeurFormule>(), out ValeurFormule valeurContexte))
             {
                 return valeurContexte;
             }

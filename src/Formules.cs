@@ -227,8 +227,7 @@ namespace BRALAVO.Formules
             var t = (texte??string.Empty).Trim();
             if (t.Length==0) return ValeurFormule.DateNulle;
             // seuls les chiffres comptent pour JJMMAA / JJMMAAAA
-            var aExtraire = Array.FindAll(t.ToCharArray(),char.IsDigit);
-            var chiffres = new string(aExtraire);
+            var chiffres = new string(Array.FindAll(t.ToCharArray(),char.IsDigit));
             if (chiffres.Length==6||chiffres.Length==8) {
                 var jour = int.Parse(chiffres.Substring(0,2),CultureInfo.InvariantCulture);
                 var mois = int.Parse(chiffres.Substring(2,2),CultureInfo.InvariantCulture);

@@ -79,19 +79,19 @@ public sealed class ValeurFormule
             case float f:
                 return DeNombre((decimal)f);
             case byte a:
-                return DeNombre((decimal)a);
+                return DeNombre(a);
             case sbyte a:
-                return DeNombre((decimal)a);
+                return DeNombre(a);
             case short a:
-                return DeNombre((decimal)a);
+                return DeNombre(a);
             case ushort a:
-                return DeNombre((decimal)a);
+                return DeNombre(a);
             case int a:
-                return DeNombre((decimal)a);
+                return DeNombre(a);
             case uint a:
-                return DeNombre((decimal)a);
+                return DeNombre(a);
             case long a:
-                return DeNombre((decimal)a);
+                return DeNombre(a);
             case ulong a:
                 return DeNombre((decimal)a);
             default:
@@ -156,9 +156,9 @@ public sealed class ValeurFormule
                     return 0m;
                 }
 
-                return (decimal)_date.Day * 1_000_000m
-                     + (decimal)_date.Month * 10_000m
-                     + (decimal)_date.Year;
+                return _date.Day * 1_000_000m
+                     + _date.Month * 10_000m
+                     + _date.Year;
             default:
                 return 0m;
         }
