@@ -4,7 +4,7 @@ using System.Globalization;
 
 namespace BRALAVO.Formules
 {
-    #region Valeurs
+    #region Fonctions standard
 
     public static class FonctionsStandard
     {
@@ -495,7 +495,7 @@ namespace BRALAVO.Formules
 
     public sealed class ExprUnaire : ExpressionFormule
     {
-        /// <summary>"-" ou "+".</summary>
+        /// <summary>"-", "abs" ou "non".</summary>
         public string Operateur
         {
             get;
@@ -516,7 +516,7 @@ namespace BRALAVO.Formules
 
     public sealed class ExprBinaire : ExpressionFormule
     {
-        /// <summary>"+" "-" "*" "/" "^" "&" "=" "&lt;&gt;" "&lt;" "&lt;=" "&gt;" "&gt;=" "ET" "OU" "MOD" "DIV".</summary>
+        /// <summary>"+" "-" "*" "/" "puis" "&amp;" "=" "&lt;&gt;" "&lt;" "&lt;=" "&gt;" "&gt;=" "et" "ou" "mod" "div".</summary>
         public string Operateur
         {
             get;
